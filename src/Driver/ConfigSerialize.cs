@@ -4,6 +4,11 @@ using System.Xml.Serialization;
 namespace Peldevia.Driver
 {
     [Serializable]
+    public class SioData
+    {
+    }
+
+    [Serializable]
     public class IpData
     {
         public String Signal;
