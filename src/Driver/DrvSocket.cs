@@ -170,6 +170,7 @@ namespace Peldevia.Driver
                 }
                 catch (Exception e)
                 {
+                    if (!m_bThreadKeepAlive) break;
                     if (m_socClient != null)
                         m_socClient.Close();
 
@@ -316,11 +317,11 @@ namespace Peldevia.Driver
                     while (queue.Count > 0)
                         byData[i++] = (Byte)queue.Dequeue();
 
-                    Char[] charData = new Char[byData.Length];
+                    Char[] charData = new Char[i];
                     Decoder decoder = Encoding.UTF8.GetDecoder();
-                    nRx = decoder.GetChars(byData, 0, byData.Length, charData, 0);
+                    nRx = i;
 
-                    strData = new String(charData);
+                    strData = new String(charData, 0, decoder.GetChars(byData, 0, i, charData, 0));
 
                     return true;
                 }
@@ -343,7 +344,6 @@ namespace Peldevia.Driver
             }
 
             int TimeOut = System.Environment.TickCount + nTimeout;
-            nRx = queue.Count;
             int delta;
             do
             {
@@ -354,6 +354,7 @@ namespace Peldevia.Driver
                     while (queue.Count > 0)
                         byData[j++] = (Byte)queue.Dequeue();
 
+                    nRx = j;
                     return true;
                 }
                 if (m_strErrMsg != "") return false;
@@ -388,11 +389,11 @@ namespace Peldevia.Driver
                     while (queue.Count > 0)
                         byData[i++] = (Byte)queue.Dequeue();
 
-                    Char[] charData = new Char[byData.Length];
+                    Char[] charData = new Char[i];
                     Decoder decoder = Encoding.UTF8.GetDecoder();
-                    nRx = decoder.GetChars(byData, 0, byData.Length, charData, 0);
+                    nRx = i;
 
-                    strData = new String(charData);
+                    strData = new String(charData, 0, decoder.GetChars(byData, 0, i, charData, 0));
                     return true;
                 }
                 if (m_strErrMsg != "") return false;
