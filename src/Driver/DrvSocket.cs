@@ -27,13 +27,13 @@ namespace Peldevia.Driver
 
         public DrvSocket(Int32 BufSize)
         {
-            queue = new Queue(BufSize);
+            queue = Queue.Synchronized(new Queue(BufSize));
             net.NetworkAvailabilityChanged += new Microsoft.VisualBasic.Devices.NetworkAvailableEventHandler(NetEventHandler);
         }
 
         public DrvSocket()
         {
-            queue = new Queue();
+            queue = Queue.Synchronized(new Queue());
             net.NetworkAvailabilityChanged += new Microsoft.VisualBasic.Devices.NetworkAvailableEventHandler(NetEventHandler);
         }
 
@@ -100,6 +100,8 @@ namespace Peldevia.Driver
 
                 System.Console.WriteLine(ex.Message + "|" + ex.StackTrace);
 
+                if (m_socClient != null)
+                    m_socClient.Close();
                 m_socClient = null;
                 bConnected = false;
 
@@ -277,11 +279,14 @@ namespace Peldevia.Driver
             {
                 if (queue.Count > 0)
                 {
-                    nRx = queue.Count;
-                    byData = new Byte[nRx];
-                    for (Int32 i = 0; i < nRx; i++)
-                        byData[i] = (Byte)queue.Dequeue();
-                    queue.Clear();
+                    lock (queue.SyncRoot)
+                    {
+                        nRx = queue.Count;
+                        byData = new Byte[nRx];
+                        for (Int32 i = 0; i < nRx; i++)
+                            byData[i] = (Byte)queue.Dequeue();
+                        queue.Clear();
+                    }
                     return true;
                 }
 
@@ -314,7 +319,7 @@ namespace Peldevia.Driver
                 {
                     Int32 i = 0;
 
-                    while (queue.Count > 0)
+                    while (queue.Count > 0 && i < byData.Length)
                         byData[i++] = (Byte)queue.Dequeue();
 
                     Char[] charData = new Char[i];
@@ -351,7 +356,7 @@ namespace Peldevia.Driver
                 {
                     Int32 j = 0;
 
-                    while (queue.Count > 0)
+                    while (queue.Count > 0 && j < byData.Length)
                         byData[j++] = (Byte)queue.Dequeue();
 
                     nRx = j;
@@ -386,7 +391,7 @@ namespace Peldevia.Driver
                 {
                     Int32 i = 0;
 
-                    while (queue.Count > 0)
+                    while (queue.Count > 0 && i < byData.Length)
                         byData[i++] = (Byte)queue.Dequeue();
 
                     Char[] charData = new Char[i];

@@ -26,7 +26,7 @@ namespace Peldevia.Driver
         public String FwRev = "";
 
         private String strErrMsg = "";
-        private Boolean m_bDisposed = true;
+        private Boolean m_bDisposed = false;
 
         ~GpibNi()
         {
@@ -54,6 +54,7 @@ namespace Peldevia.Driver
             if (!GpibIdn())
             {
                 bConnected = false;
+                device.Dispose();
                 return false;
             }
 
@@ -146,7 +147,9 @@ namespace Peldevia.Driver
                 device.Clear();
             }
             catch
-            { }
+            {
+                return false;
+            }
 
             return true;
         }

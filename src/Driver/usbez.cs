@@ -353,7 +353,11 @@ namespace Peldevia.Driver
             if (!Open()) return false;
             if (str1 != str3 || str2 != str4)
             {
-                if (!Download(fw, 4096)) return false;
+                if (!Download(fw, Math.Min(fw.Length, 4096)))
+                {
+                    Close();
+                    return false;
+                }
                 Close();
                 do
                 {

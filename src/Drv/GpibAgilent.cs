@@ -136,7 +136,9 @@ namespace Peldevia.Drv
                 device.IO.Clear();
             }
             catch
-            { }
+            {
+                return false;
+            }
 
             return true;
         }

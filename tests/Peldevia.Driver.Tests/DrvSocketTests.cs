@@ -22,6 +22,14 @@ namespace Peldevia.Driver.Tests
             }
         }
 
+        private class Backlog : DrvSocket
+        {
+            public Int32 Queued
+            {
+                get { return queue.Count; }
+            }
+        }
+
         private static String StartEchoListener()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -78,6 +86,46 @@ namespace Peldevia.Driver.Tests
             socket.close();
             Assert.False(socket.send("late"));
             Assert.Equal("connection is closed", socket.get_err());
+        }
+
+        [Fact]
+        public void ReceivesHandOutNoMoreThanTheirBuffersHold()
+        {
+            Backlog socket = new Backlog();
+            Assert.True(socket.open("127.0.0.1", StartEchoListener(), 2000));
+            String block = new String('a', socket.MAX_BUF_SIZ);
+            String text;
+            Int32 count;
+
+            Assert.True(socket.send(block));
+            Assert.True(SpinWait.SpinUntil(() => socket.Queued > socket.MAX_BUF_SIZ, 5000));
+            Assert.True(socket.receive(out text, out count));
+            Assert.Equal(socket.MAX_BUF_SIZ, count);
+
+            Assert.True(socket.send(block));
+            Assert.True(SpinWait.SpinUntil(() => socket.Queued > socket.MAX_BUF_SIZ, 5000));
+            Assert.True(socket.receive(1000, out text, out count));
+            Assert.Equal(socket.MAX_BUF_SIZ, count);
+
+            Byte[] buffer = new Byte[64];
+            Assert.True(socket.receive(1000, ref buffer, ref count));
+            Assert.Equal(64, count);
+            socket.close();
+        }
+
+        [Fact]
+        public void ByteReceiveKeepsWhatArrivesWhileItCopies()
+        {
+            DrvSocket socket = new DrvSocket();
+            Assert.True(socket.open("127.0.0.1", StartEchoListener(), 2000));
+            Byte[] bytes;
+            Int32 count, echoed = 0;
+
+            Assert.True(socket.send(new String('a', 1000000)));
+            while (echoed < 1000000 && socket.receive(out bytes, out count))
+                echoed += Array.FindAll(bytes, b => b == 'a').Length;
+            Assert.Equal(1000000, echoed);
+            socket.close();
         }
 
         [Fact]
