@@ -353,12 +353,9 @@ namespace Peldevia.Driver
             if (!Open()) return false;
             if (str1 != str3 || str2 != str4)
             {
-                if (!Download(fw, Math.Min(fw.Length, 4096)))
-                {
-                    Close();
-                    return false;
-                }
+                bool bSuccess = Download(fw, Math.Min(fw.Length, 4096));
                 Close();
+                if (!bSuccess) return false;
                 do
                 {
                     Wait2Sec();
