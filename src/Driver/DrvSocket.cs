@@ -152,8 +152,7 @@ namespace Peldevia.Driver
             {
                 try
                 {
-                    Int32 nRx = 0;
-                    nRx = stream.Read(byRx, 0, MAX_BUF_SIZ);
+                    Int32 nRx = stream.Read(byRx, 0, MAX_BUF_SIZ);
 
                     if (nRx == 0) throw new Exception("NetworkStream Error");
                     try
@@ -180,7 +179,7 @@ namespace Peldevia.Driver
                     bConnected = false;
 
                     m_strErrMsg = e.Message;
-                    System.Console.WriteLine("{0}", m_strErrMsg.ToString());
+                    System.Console.WriteLine("{0}", m_strErrMsg);
                     break;
                 }
             }
@@ -274,7 +273,7 @@ namespace Peldevia.Driver
             }
 
             int TimeOut = System.Environment.TickCount + m_nTimeout;
-            int delta;
+            int now;
             do
             {
                 if (queue.Count > 0)
@@ -291,9 +290,9 @@ namespace Peldevia.Driver
                 }
 
                 if (m_strErrMsg != "") return false;
-                delta = System.Environment.TickCount;
+                now = System.Environment.TickCount;
                 System.Threading.Thread.Sleep(20);
-            } while (delta < TimeOut);
+            } while (now < TimeOut);
             return false;
         }
 
@@ -312,7 +311,7 @@ namespace Peldevia.Driver
             }
 
             int TimeOut = System.Environment.TickCount + m_nTimeout;
-            int delta;
+            int now;
             do
             {
                 if (queue.Count > 0)
@@ -332,9 +331,9 @@ namespace Peldevia.Driver
                 }
 
                 if (m_strErrMsg != "") return false;
-                delta = System.Environment.TickCount;
+                now = System.Environment.TickCount;
                 System.Threading.Thread.Sleep(50);
-            } while (delta < TimeOut);
+            } while (now < TimeOut);
             return false;
         }
 
@@ -349,7 +348,7 @@ namespace Peldevia.Driver
             }
 
             int TimeOut = System.Environment.TickCount + nTimeout;
-            int delta;
+            int now;
             do
             {
                 if (queue.Count > 0)
@@ -364,9 +363,9 @@ namespace Peldevia.Driver
                 }
                 if (m_strErrMsg != "") return false;
 
-                delta = System.Environment.TickCount;
+                now = System.Environment.TickCount;
                 System.Threading.Thread.Sleep(20);
-            } while (delta < TimeOut);
+            } while (now < TimeOut);
             return false;
         }
 
@@ -384,7 +383,7 @@ namespace Peldevia.Driver
             }
 
             int TimeOut = System.Environment.TickCount + nTimeout;
-            int delta;
+            int now;
             do
             {
                 if (queue.Count > 0)
@@ -403,9 +402,9 @@ namespace Peldevia.Driver
                 }
                 if (m_strErrMsg != "") return false;
 
-                delta = System.Environment.TickCount;
+                now = System.Environment.TickCount;
                 System.Threading.Thread.Sleep(10);
-            } while (delta < TimeOut);
+            } while (now < TimeOut);
             return false;
         }
 
