@@ -213,7 +213,6 @@ namespace Peldevia.Driver
         public bool I2CWrite(byte Address, byte OutData)
         {
             int bytesReturned = 0;
-            bool bSuccess = false;
             VENDOR_REQUEST_IN inBuffer;
 
             inBuffer.bRequest = 0xd0;
@@ -223,13 +222,11 @@ namespace Peldevia.Driver
             inBuffer.bData = 0;
             inBuffer.direction = 0;
 
-            bSuccess = DeviceIoControl(handle,
+            return DeviceIoControl(handle,
                IOCTL_Ezusb_VENDOR_REQUEST,
                ref inBuffer,
                Marshal.SizeOf(inBuffer),
                0, 0, ref bytesReturned, 0);
-
-            return bSuccess;
         }
 
 
@@ -271,8 +268,7 @@ namespace Peldevia.Driver
             inBuffer.bData = 0;
             inBuffer.direction = 1;
 
-            bool bSuccess = false;
-            bSuccess = DeviceIoControl(handle,
+            bool bSuccess = DeviceIoControl(handle,
                IOCTL_Ezusb_VENDOR_REQUEST,
                ref inBuffer,
                Marshal.SizeOf(inBuffer), bRet, 130, ref bytesReturned, 0);
@@ -285,37 +281,30 @@ namespace Peldevia.Driver
         public bool Download(byte[] image, int len)
         {
             int bytesReturned = 0;
-            bool bSuccess = false;
 
-            bSuccess = DeviceIoControl(handle,
+            return DeviceIoControl(handle,
                IOCTL_Ezusb_ANCHOR_DOWNLOAD,
                image, len, 0, 0, ref bytesReturned, 0);
-
-            return bSuccess;
         }
 
-        public bool Resetpipe(int p)
+        public bool Resetpipe(int pipe)
         {
             int bytesReturned = 0;
-            bool bSuccess = false;
 
-            bSuccess = DeviceIoControl(handle,
+            return DeviceIoControl(handle,
                IOCTL_Ezusb_RESETPIPE,
-               ref p, Marshal.SizeOf(p),
+               ref pipe, Marshal.SizeOf(pipe),
                0, 0, ref bytesReturned, 0);
-
-            return bSuccess;
         }
 
         public bool BulkWrite(int pipe, byte[] buf, int len)
         {
             int bytesReturned = 0;
-            bool bSuccess = false;
 
             BULK_TRANSFER_CONTROL inBuffer;
             inBuffer.pipeNum = (uint)pipe;
 
-            bSuccess = DeviceIoControl(handle,
+            return DeviceIoControl(handle,
                IOCTL_EZUSB_BULK_WRITE,
                ref inBuffer,
                Marshal.SizeOf(inBuffer),
@@ -323,19 +312,16 @@ namespace Peldevia.Driver
                len,
                ref bytesReturned,
                0);
-
-            return bSuccess;
         }
 
         public bool BulkRead(int pipe, byte[] buf, int len)
         {
             int bytesReturned = 0;
-            bool bSuccess = false;
 
             BULK_TRANSFER_CONTROL inBuffer;
             inBuffer.pipeNum = (uint)pipe;
 
-            bSuccess = DeviceIoControl(handle,
+            return DeviceIoControl(handle,
               IOCTL_EZUSB_BULK_READ,
               ref inBuffer,
               Marshal.SizeOf(inBuffer),
@@ -343,15 +329,12 @@ namespace Peldevia.Driver
               len,
               ref bytesReturned,
               0);
-
-            return bSuccess;
         }
 
         public bool Init(byte[] fw, string str1, string str2)
         {
-            string str3 = ""; string str4 = "";
             if (!Open()) return false;
-            if (str1 != str3 || str2 != str4)
+            if (str1 != "" || str2 != "")
             {
                 bool bSuccess = Download(fw, Math.Min(fw.Length, 4096));
                 Close();
@@ -369,7 +352,7 @@ namespace Peldevia.Driver
             DateTime last = DateTime.Now;
             do
             {
-            } while (DateTime.Now < last.AddTicks(200 * 100 * 1000));
+            } while (DateTime.Now < last.AddSeconds(2));
         }
     }
 }
