@@ -41,7 +41,7 @@ namespace Peldevia.Driver
 
             try
             {
-                device = new Device(BDINDEX, (Byte)pri_add, (Byte)sec_add,NationalInstruments.NI4882.TimeoutValue.T1s);
+                device = new Device(BDINDEX, (Byte)pri_add, (Byte)sec_add, TimeoutValue.T1s);
                 device.Clear();
             }
             catch
@@ -64,7 +64,7 @@ namespace Peldevia.Driver
         public Boolean GpibIdn()
         {
             String strData;
-            String[] strRetAry = new String[4];
+            String[] strRetAry;
             
             if (!GpibWrt("*idn?"))
             {

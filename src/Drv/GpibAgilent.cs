@@ -54,7 +54,7 @@ namespace Peldevia.Drv
         public Boolean GpibIdn()
         {
             String strData;
-            String[] strRetAry = new String[4];
+            String[] strRetAry;
 
             if (!GpibWrt("*idn?"))
             {
