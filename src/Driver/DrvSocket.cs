@@ -284,7 +284,6 @@ namespace Peldevia.Driver
                         byData = new Byte[nRx];
                         for (Int32 i = 0; i < nRx; i++)
                             byData[i] = (Byte)queue.Dequeue();
-                        queue.Clear();
                     }
                     return true;
                 }
